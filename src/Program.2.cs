@@ -57,7 +57,7 @@ namespace RenreTra
         /// <summary>
         /// Verify must later be called with the same pass value for the comparison to hold.
         /// </summary>
-        private static void Fill(byte[] memory, int pass, CancellationToken ct)
+        internal static void Fill(byte[] memory, int pass, CancellationToken ct)
         {
             for (int i = 0; i < memory.Length; i++)
             {

@@ -57,7 +57,7 @@ internal sealed class StorageWindow : Form
         folderRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
         folder.Text = Path.GetTempPath();
         var browse = new BenchButton { Text = "Folder…", Dock = DockStyle.Fill };
-        browse.Click += (_, _) => { using var dialog = new FolderBrowserDialog { InitialDirectory = folder.Text }; if (dialog.ShowDialog(this) == DialogResult.OK) folder.Text = dialog.SelectedPath; };
+        browse.Click += (_, _) => { using var dialog = new FolderBrowserDialog { SelectedPath = folder.Text }; if (dialog.ShowDialog(this) == DialogResult.OK) folder.Text = dialog.SelectedPath; };
         folderRow.Controls.Add(folder);
         folderRow.Controls.Add(browse);
         grid.Controls.Add(folderRow);
