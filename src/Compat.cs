@@ -1,8 +1,10 @@
 /*
  * Members that the sources call and that .NET Framework 4.8 lacks, given the same behaviour as in
- * newer .NET: nint.Zero, double/float.IsFinite, Array.Fill and PeriodicTimer.
+ * newer .NET: nint.Zero, double/float.IsFinite, Array.Fill and PeriodicTimer. Mono's WinForms has
+ * no Control.DeviceDpi or Form.DpiChanged, so those are reached only where the runtime has them.
  */
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -32,6 +34,31 @@ internal static class Compat
             for (int i = 0; i < array.Length; i++) array[i] = value;
         }
     }
+
+    private static readonly bool mono = Type.GetType("Mono.Runtime") != null;
+
+    extension(Control control)
+    {
+        public float ScreenDpi => mono ? GraphicsDpi(control) : DeviceDpi(control);
+    }
+
+    /// <summary>Runs the action through BeginInvoke after the form's DPI changes.</summary>
+    public static void OnDpiChanged(Form form, Action action)
+    {
+        if (!mono) SubscribeDpiChanged(form, action);
+    }
+
+    private static float GraphicsDpi(Control control)
+    {
+        using var graphics = control.CreateGraphics();
+        return graphics.DpiX;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static float DeviceDpi(Control control) => control.DeviceDpi;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void SubscribeDpiChanged(Form form, Action action) => form.DpiChanged += (_, _) => form.BeginInvoke(action);
 }
 
 /// <summary>Ticks at a fixed period; a wait ends false once the timer is disposed.</summary>

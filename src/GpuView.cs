@@ -83,7 +83,7 @@ public sealed class GpuView : Form
         {
             // Compact means under 850 pixels at 96 DPI, e.g. 1600 px at 192 DPI is 800 wide, so
             // cards use 2×2 and the bottom row becomes 176 × 2 = 352 px.
-            float dpi = DeviceDpi / 96f; bool compact = ClientSize.Width / dpi < 850;
+            float dpi = this.ScreenDpi / 96f; bool compact = ClientSize.Width / dpi < 850;
             root.RowStyles[2].Height = (compact ? 176 : 116) * dpi;
             int columns = compact ? 2 : 4;
             stats.SuspendLayout(); stats.ColumnCount = columns; stats.RowCount = compact ? 2 : 1;
@@ -118,7 +118,7 @@ public sealed class GpuView : Form
         actions.Controls.Add(detail);
         bottom.Controls.Add(actions, 1, 1);
         // BeginInvoke runs Layout after the DPI change event has finished rather than inside it.
-        Resize += (_, _) => Layout(); DpiChanged += (_, _) => BeginInvoke(Layout);
+        Resize += (_, _) => Layout(); Compat.OnDpiChanged(this, Layout);
         // Shrinks the window to the screen's working area less 16 px, e.g. a 780 px tall window on
         // a 720 px working area becomes 704 px.
         Shown += (_, _) => { var screen = Screen.FromControl(this).WorkingArea; Size = new Size(Math.Min(Width, screen.Width - 16), Math.Min(Height, screen.Height - 16)); Layout(); };

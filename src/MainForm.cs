@@ -453,7 +453,7 @@ public sealed class MainForm : Form {
         SelectView(0);
         // The DPI handler defers CompactLayout with BeginInvoke, so it runs after the current
         // message has been handled.
-        Resize += (_, _) => CompactLayout(); DpiChanged += (_, _) => BeginInvoke(CompactLayout); CompactLayout();
+        Resize += (_, _) => CompactLayout(); Compat.OnDpiChanged(this, CompactLayout); CompactLayout();
         // The screen is known for certain only once the window is shown, so size limits are fitted
         // again with a 16 px margin here.
         Shown += async (_, _) => {
@@ -578,7 +578,7 @@ public sealed class MainForm : Form {
     /// under 640 logical high, headers and descriptions are hidden.
     /// </summary>
     void CompactLayout() {
-        var scale = DeviceDpi / 96f;
+        var scale = this.ScreenDpi / 96f;
         var compact = ClientSize.Width / scale < 850;
         start.Width = (int)((compact ? 190 : 210) * scale); stop.Width = (int)((compact ? 65 : 90) * scale); save.Width = (int)((compact ? 95 : 115) * scale); detail.Width = (int)((compact ? 90 : 110) * scale); demo.Width = (int)(110 * scale);
         var compactPage = ClientSize.Height / scale < 640;

@@ -82,7 +82,7 @@ internal static class SensorBridge
             throw new ArgumentException("Usage: --sensor-helper <pipe> <token> <parent process id>");
         using var parent = Process.GetProcessById(parentId);
         using var stop = new CancellationTokenSource();
-        _ = Task.Run(() => { parent.WaitForExit(); stop.Cancel(); });
+        _ = Task.Run(async () => { while (!parent.HasExited) await Task.Delay(500); stop.Cancel(); });
         using var telemetry = new Telemetry();
         while (!stop.IsCancellationRequested)
         {
