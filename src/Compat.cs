@@ -1,7 +1,8 @@
 /*
  * Members that the sources call and that .NET Framework 4.8 lacks, given the same behaviour as in
  * newer .NET: nint.Zero, double/float.IsFinite, Array.Fill and PeriodicTimer. Mono's WinForms has
- * no Control.DeviceDpi or Form.DpiChanged, so those are reached only where the runtime has them.
+ * no Control.DeviceDpi or Form.DpiChanged, so those are reached only where the runtime has them,
+ * and its DrawToBitmap draws no child controls, so there a capture copies the shown pixels.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -46,6 +47,19 @@ internal static class Compat
     public static void OnDpiChanged(Form form, Action action)
     {
         if (!mono) SubscribeDpiChanged(form, action);
+    }
+
+    /// <summary>Control.DrawToBitmap of a shown window.</summary>
+    public static void DrawToBitmap(Control control, Bitmap bitmap, Rectangle bounds)
+    {
+        if (!mono) { control.DrawToBitmap(bitmap, bounds); return; }
+        Application.DoEvents(); control.Update();
+        var window = control.RectangleToScreen(control.ClientRectangle);
+        window = new Rectangle(window.X + bounds.X, window.Y + bounds.Y, bounds.Width, bounds.Height);
+        // Only the part on the screen can be copied; X11 refuses a region past its edge.
+        var shown = Rectangle.Intersect(window, Screen.FromControl(control).Bounds);
+        using var graphics = Graphics.FromImage(bitmap);
+        graphics.CopyFromScreen(shown.Location, new Point(shown.X - window.X, shown.Y - window.Y), shown.Size);
     }
 
     private static float GraphicsDpi(Control control)

@@ -151,14 +151,14 @@ static class GpuQa {
         // image each frame. Each callback is marshalled to the UI thread to save the frame and
         // capture the window.
         var results = await Task.Run(() => GpuBench.Run(stop.Token,new Progress<string>(),true,frame=>
-          form.Invoke(()=>{frame.Image.Save("gpu-render-" + frame.Frame + ".png");form.Present(frame);form.Update();form.AssertHudLayout();using var image=new Bitmap(form.Width,form.Height);form.DrawToBitmap(image,new Rectangle(Point.Empty,form.Size));image.Save("gpu-window.png");}))); 
+          form.Invoke(()=>{frame.Image.Save("gpu-render-" + frame.Frame + ".png");form.Present(frame);form.Update();form.AssertHudLayout();using var image=new Bitmap(form.Width,form.Height);Compat.DrawToBitmap(form, image,new Rectangle(Point.Empty,form.Size));image.Save("gpu-window.png");}))); 
         // The window is shrunk to check that the HUD layout also fits at a small size.
         form.Size = new Size(640,480); form.Update(); form.AssertHudLayout();
-        using (var image=new Bitmap(form.Width,form.Height)) { form.DrawToBitmap(image,new Rectangle(Point.Empty,form.Size)); image.Save("gpu-window-small.png"); }
+        using (var image=new Bitmap(form.Width,form.Height)) { Compat.DrawToBitmap(form, image,new Rectangle(Point.Empty,form.Size)); image.Save("gpu-window-small.png"); }
         // On a 15-pixel grid, frame 1 must show at least 32 distinct colours and differ from frame
         // 4 in at least one pixel.
         using (var first=new Bitmap("gpu-render-1.png")) using(var last=new Bitmap("gpu-render-4.png")){var colors=new HashSet<int>();bool moved=false;for(int y=0;y<first.Height;y+=15)for(int x=0;x<first.Width;x+=15){colors.Add(first.GetPixel(x,y).ToArgb());if(first.GetPixel(x,y)!=last.GetPixel(x,y))moved=true;}if(colors.Count<32||!moved)throw new Exception("GPU render is flat or animation did not change actual pixels");}
-        using (var image=new Bitmap(form.Width,form.Height)) { form.DrawToBitmap(image,new Rectangle(Point.Empty,form.Size)); image.Save("gpu-completed.png"); }
+        using (var image=new Bitmap(form.Width,form.Height)) { Compat.DrawToBitmap(form, image,new Rectangle(Point.Empty,form.Size)); image.Save("gpu-completed.png"); }
         form.Complete();
         // Complete must leave the form disposed and hidden without triggering the cancel callback.
         if(!form.IsDisposed || form.Visible) throw new Exception("Completed graphics view did not close automatically");

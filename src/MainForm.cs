@@ -411,6 +411,7 @@ public sealed class MainForm : Form {
         var brand = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Margin = new Padding(0) };
         brand.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 60));
         brand.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40));
+        brand.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         brand.Controls.Add(new BrandLockup());
         Palette.Label("LOCAL FIRST   /   WINDOWS x64", 9, Palette.Accent).TextAlign = ContentAlignment.MiddleRight;
         var tools = new BenchButton { Text = "Tools ▾", Width = 95, Height = 34 };
@@ -800,7 +801,7 @@ public sealed class MainForm : Form {
         panel.Controls.Add(Palette.Label("System type", 10)); category.Dock = DockStyle.Fill; panel.Controls.Add(category);
         var ok = new BenchButton { Text = "Continue to browser", Primary = true, Dock = DockStyle.Bottom, DialogResult = DialogResult.OK }; panel.Controls.Add(ok); dialog.AcceptButton = ok;
         // In QA mode the dialog saves a screenshot of itself and cancels, so no upload starts.
-        if (qa) dialog.Shown += (_, _) => { using var bmp = new Bitmap(dialog.Width, dialog.Height); dialog.DrawToBitmap(bmp, new Rectangle(Point.Empty, dialog.Size)); bmp.Save("ui-review/10-upload-review.png"); dialog.DialogResult = DialogResult.Cancel; };
+        if (qa) dialog.Shown += (_, _) => { using var bmp = new Bitmap(dialog.Width, dialog.Height); Compat.DrawToBitmap(dialog, bmp, new Rectangle(Point.Empty, dialog.Size)); bmp.Save("ui-review/10-upload-review.png"); dialog.DialogResult = DialogResult.Cancel; };
         var accepted = dialog.ShowDialog(this) == DialogResult.OK;
         panel.Controls.Remove(title); panel.Controls.Remove(category); return accepted;
     }
@@ -893,7 +894,7 @@ public sealed class MainForm : Form {
         // Enlarges every font by 25% to check that layouts survive larger text.
         Scale(this);
         ClientSize = new Size(900, 620); Shot("09-text-scale-stress");
-        using (var sensors = new SensorSetup()) { sensors.Show(this); sensors.PerformLayout(); sensors.Update(); Application.DoEvents(); using (var bitmap = new Bitmap(sensors.Width, sensors.Height)) { sensors.DrawToBitmap(bitmap, new Rectangle(Point.Empty, sensors.Size)); bitmap.Save("ui-review/17-sensor-access.png"); sensors.Close(); } }
+        using (var sensors = new SensorSetup()) { sensors.Show(this); sensors.PerformLayout(); sensors.Update(); Application.DoEvents(); using (var bitmap = new Bitmap(sensors.Width, sensors.Height)) { Compat.DrawToBitmap(sensors, bitmap, new Rectangle(Point.Empty, sensors.Size)); bitmap.Save("ui-review/17-sensor-access.png"); sensors.Close(); } }
         Tool(new StorageWindow(), "18-storage-desktop", new Size(780, 620));
         Tool(new StorageWindow(), "19-storage-small", new Size(640, 480));
         Tool(new MemoryCheckWindow(_ => { }), "20-memory-desktop", new Size(780, 620));
@@ -908,7 +909,7 @@ public sealed class MainForm : Form {
     void Shot(string name) {
         PerformLayout(); Update(); Application.DoEvents();
         using var bitmap = new Bitmap(Width, Height);
-        DrawToBitmap(bitmap, new Rectangle(Point.Empty, Size));
+        Compat.DrawToBitmap(this, bitmap, new Rectangle(Point.Empty, Size));
         bitmap.Save("ui-review/" + name + ".png");
         // Fail rather than silently accepting any control that would be clipped or left outside the visible client area.
         var measurableControls = new List<Control> { start, stop, save, detail, demo };
@@ -942,7 +943,7 @@ public sealed class MainForm : Form {
     /// Shows a tool window at the given client size, checks containment, saves a screenshot and
     /// closes it; using disposes the window afterwards.
     /// </summary>
-    void Tool(Form tool, string name, Size size) { using (tool) { tool.Show(this); tool.ClientSize = size; tool.PerformLayout(); tool.Update(); Application.DoEvents(); CheckContainment(tool, name); using var bitmap = new Bitmap(tool.Width, tool.Height); tool.DrawToBitmap(bitmap, new Rectangle(Point.Empty, tool.Size)); bitmap.Save("ui-review/" + name + ".png"); tool.Close(); } }
+    void Tool(Form tool, string name, Size size) { using (tool) { tool.Show(this); tool.ClientSize = size; tool.PerformLayout(); tool.Update(); Application.DoEvents(); CheckContainment(tool, name); using var bitmap = new Bitmap(tool.Width, tool.Height); Compat.DrawToBitmap(tool, bitmap, new Rectangle(Point.Empty, tool.Size)); bitmap.Save("ui-review/" + name + ".png"); tool.Close(); } }
     /// <summary>
     /// Recursively checks buttons, combo boxes and text boxes only: each must lie fully inside
     /// every ancestor's client area.
