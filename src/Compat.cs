@@ -2,9 +2,11 @@
  * Members that the sources call and that .NET Framework 4.8 lacks, given the same behaviour as in
  * newer .NET: nint.Zero, double/float.IsFinite, Array.Fill and PeriodicTimer. Mono's WinForms has
  * no Control.DeviceDpi or Form.DpiChanged, so those are reached only where the runtime has them,
- * and its DrawToBitmap draws no child controls, so there a capture copies the shown pixels.
+ * and its DrawToBitmap draws no child controls, so there a capture copies the shown pixels. Mono's
+ * shell execution finds no handler for a web address, so there xdg-open is started with it.
  */
 using System;
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -61,6 +63,10 @@ internal static class Compat
         using var graphics = Graphics.FromImage(bitmap);
         graphics.CopyFromScreen(shown.Location, new Point(shown.X - window.X, shown.Y - window.Y), shown.Size);
     }
+
+    /// <summary>Hands the address to the default browser.</summary>
+    public static ProcessStartInfo Browser(string url) =>
+        mono ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false } : new ProcessStartInfo(url) { UseShellExecute = true };
 
     private static float GraphicsDpi(Control control)
     {

@@ -817,39 +817,41 @@ public sealed class MainForm : Form {
         Busy(true); cancel = new CancellationTokenSource(TimeSpan.FromMinutes(10));
         try {
             var ct = cancel.Token; using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-            using var createResponse = await client.PostAsync("https://results.example/api/device", null, ct);
+            using var createResponse = await client.PostAsync(new Uri(ResultsSite, "/api/device"), null, ct);
             createResponse.EnsureSuccessStatusCode();
             var createJson = await createResponse.Content.ReadAsStringAsync(ct); using var connection = JsonDocument.Parse(createJson);
             var connectionRoot = connection.RootElement; var id = connectionRoot.GetProperty("id").GetString()!; var secret = connectionRoot.GetProperty("secret").GetString()!; var verificationUrl = connectionRoot.GetProperty("verification_url").GetString()!; var code = connectionRoot.GetProperty("code").GetString()!;
-            // The browser is opened only for an absolute https address on the expected host;
+            // The browser is opened only for an absolute address with the site's scheme and host;
             // anything else ends the upload with an error.
-            if (!Uri.TryCreate(verificationUrl, UriKind.Absolute, out var verify) || verify.Scheme != "https" || verify.Host != "results.example") throw new InvalidOperationException("Unexpected connection address.");
+            if (!Uri.TryCreate(verificationUrl, UriKind.Absolute, out var verify) || verify.Scheme != ResultsSite.Scheme || verify.Host != ResultsSite.Host) throw new InvalidOperationException("Unexpected connection address.");
             status.Text = "Connection code: " + code + " · Register or log in in your browser, then confirm this code. Stop cancels."; Open(verificationUrl);
             // Polls every 5 seconds until the status is approved; any other status keeps waiting,
             // and a failed HTTP status throws and ends the upload.
-            while (true) { await Task.Delay(5000, ct); using var pollBody = new StringContent(JsonSerializer.Serialize(new { secret }), Encoding.UTF8, "application/json"); using var pollResponse = await client.PostAsync("https://results.example/api/device/" + id, pollBody, ct); pollResponse.EnsureSuccessStatusCode(); using var poll = JsonDocument.Parse(await pollResponse.Content.ReadAsStringAsync(ct)); if (poll.RootElement.GetProperty("status").GetString() == "approved") break; }
+            while (true) { await Task.Delay(5000, ct); using var pollBody = new StringContent(JsonSerializer.Serialize(new { secret }), Encoding.UTF8, "application/json"); using var pollResponse = await client.PostAsync(new Uri(ResultsSite, "/api/device/" + id), pollBody, ct); pollResponse.EnsureSuccessStatusCode(); using var poll = JsonDocument.Parse(await pollResponse.Content.ReadAsStringAsync(ct)); if (poll.RootElement.GetProperty("status").GetString() == "approved") break; }
             // Title and category are written into the result and stored locally before sending, so
             // the local copy matches what is uploaded.
             result.title = title.Text; result.category = category.Text; PersistLocalRun(); client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", secret);
             using var content = new StringContent(JsonSerializer.Serialize(result), Encoding.UTF8, "application/json");
-            using var response = await client.PostAsync("https://results.example/api/runs", content, ct);
+            using var response = await client.PostAsync(new Uri(ResultsSite, "/api/runs"), content, ct);
             // A rejected upload leaves uploaded null, so the primary button still offers Post &
             // Compare.
             if (!response.IsSuccessStatusCode) { status.Text = $"Upload not accepted ({(int)response.StatusCode}). Your local result is still available."; return; }
             using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
             var url = json.RootElement.GetProperty("url").GetString()!;
-            // The returned page opens only when it is https on the expected host, but the URL is
+            // The returned page opens only when it has the site's scheme and host, but the URL is
             // remembered either way for View & Compare.
-            if (Uri.TryCreate(url, UriKind.Absolute, out var requested) && requested.Scheme == "https" && requested.Host == "results.example") Open(url);
+            if (Uri.TryCreate(url, UriKind.Absolute, out var requested) && requested.Scheme == ResultsSite.Scheme && requested.Host == ResultsSite.Host) Open(url);
             uploaded = url;
             status.Text = "Uploaded privately. Choose Publish on the website to make it searchable.";
         } catch (OperationCanceledException) { status.Text = "Connection stopped or expired. Check your workbench if an upload was already in progress. Your local result is still available."; } catch (Exception error) { status.Text = "Upload could not finish: " + error.Message + " Your local result is still available."; }
         finally { Busy(false); SelectView(current); cancel.Dispose(); cancel = null; }
     }
+    /// <summary>The results website; the RENRETRA_RESULTS_SITE setting points the app at another address.</summary>
+    static Uri ResultsSite => new(Environment.GetEnvironmentVariable("RENRETRA_RESULTS_SITE") ?? "https://results.example");
     /// <summary>
     /// Shell execution hands the URL to the default browser.
     /// </summary>
-    static void Open(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+    static void Open(string url) => Process.Start(Compat.Browser(url));
     /// <summary>
     /// Walks the main pages, hardware tabs, tool windows and a real CPU/RAM run, saving screenshots
     /// to ui-review and throwing on any clipped control or missing result.

@@ -18,7 +18,7 @@ internal static class Palette
     public static Label Label(string text, float size, Color? color = null, FontStyle style = FontStyle.Regular) => new()
     {
         Text = text, Font = Font(size, style), ForeColor = color ?? Text, BackColor = Color.Transparent,
-        Dock = DockStyle.Fill, AutoSize = false, Margin = new Padding(0), TextAlign = ContentAlignment.MiddleLeft
+        Dock = DockStyle.Fill, AutoSize = false, Margin = new Padding(0), TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false
     };
 
     /// <summary>One column and one row per height: a height of 0 or more is absolute pixels, a
