@@ -82,7 +82,8 @@ internal static class SensorBridge
             throw new ArgumentException("Usage: --sensor-helper <pipe> <token> <parent process id>");
         using var parent = Process.GetProcessById(parentId);
         using var stop = new CancellationTokenSource();
-        _ = Task.Run(async () => { while (!parent.HasExited) await Task.Delay(500); stop.Cancel(); });
+        // Mono's pipe wait ignores cancellation, so the helper exits once its parent has gone.
+        _ = Task.Run(async () => { while (!parent.HasExited) await Task.Delay(500); stop.Cancel(); Environment.Exit(0); });
         using var telemetry = new Telemetry();
         while (!stop.IsCancellationRequested)
         {
