@@ -3,7 +3,8 @@
  * newer .NET: nint.Zero, double/float.IsFinite, Array.Fill and PeriodicTimer. Mono's WinForms has
  * no Control.DeviceDpi or Form.DpiChanged, so those are reached only where the runtime has them,
  * and its DrawToBitmap draws no child controls, so there a capture copies the shown pixels. Mono's
- * shell execution finds no handler for a web address, so there xdg-open is started with it.
+ * shell execution finds no handler for a web address, so there xdg-open is started with it. On
+ * Unix a folder's drive is its mount point, not the root that Path.GetPathRoot gives.
  */
 using System;
 using System.Diagnostics;
@@ -67,6 +68,11 @@ internal static class Compat
     /// <summary>Hands the address to the default browser.</summary>
     public static ProcessStartInfo Browser(string url) =>
         mono ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false } : new ProcessStartInfo(url) { UseShellExecute = true };
+
+    /// <summary>The drive that holds the folder: on Unix the longest mount point above it.</summary>
+    public static DriveInfo DriveOf(string folder) => Path.DirectorySeparatorChar == '/'
+        ? DriveInfo.GetDrives().Where(d => (folder + "/").StartsWith(d.Name.TrimEnd('/') + "/")).OrderByDescending(d => d.Name.Length).First()
+        : new DriveInfo(Path.GetPathRoot(folder));
 
     private static float GraphicsDpi(Control control)
     {

@@ -332,7 +332,7 @@ namespace RenreTra
                 throw new DirectoryNotFoundException("Choose an existing folder on the drive to test.");
             }
 
-            var drive = new DriveInfo(Path.GetPathRoot(folder));
+            var drive = Compat.DriveOf(folder);
             long size = mib * 1048576L;
             // The test file plus 1 GiB must be free before anything is written; a 256 MiB test
             // needs at least 1.25 GiB available.
