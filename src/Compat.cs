@@ -4,7 +4,8 @@
  * no Control.DeviceDpi or Form.DpiChanged, so those are reached only where the runtime has them,
  * and its DrawToBitmap draws no child controls, so there a capture copies the shown pixels. Mono's
  * shell execution finds no handler for a web address, so there xdg-open is started with it. On
- * Unix a folder's drive is its mount point, not the root that Path.GetPathRoot gives.
+ * Unix a folder's drive is its mount point, not the root that Path.GetPathRoot gives. Mono centres
+ * a window over a smaller owner past the screen's edge, where Windows keeps it on the screen.
  */
 using System;
 using System.Diagnostics;
@@ -73,6 +74,16 @@ internal static class Compat
     public static DriveInfo DriveOf(string folder) => Path.DirectorySeparatorChar == '/'
         ? DriveInfo.GetDrives().Where(d => (folder + "/").StartsWith(d.Name.TrimEnd('/') + "/")).OrderByDescending(d => d.Name.Length).First()
         : new DriveInfo(Path.GetPathRoot(folder));
+
+    /// <summary>Keeps the window inside its screen's working area once it is placed.</summary>
+    public static void KeepOnScreen(Form form)
+    {
+        if (mono) form.Shown += (_, _) =>
+        {
+            var area = Screen.FromControl(form).WorkingArea;
+            form.Location = new Point(Math.Max(area.X, Math.Min(form.Left, area.Right - form.Width)), Math.Max(area.Y, Math.Min(form.Top, area.Bottom - form.Height)));
+        };
+    }
 
     private static float GraphicsDpi(Control control)
     {
