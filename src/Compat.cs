@@ -4,8 +4,7 @@
  * no Control.DeviceDpi or Form.DpiChanged, so those are reached only where the runtime has them,
  * and its DrawToBitmap draws no child controls, so there a capture copies the shown pixels. Mono's
  * shell execution finds no handler for a web address, so there xdg-open is started with it. On
- * Unix a folder's drive is its mount point, not the root that Path.GetPathRoot gives. Mono centres
- * a window over a smaller owner past the screen's edge, where Windows keeps it on the screen.
+ * Unix a folder's drive is its mount point, not the root that Path.GetPathRoot gives.
  */
 using System;
 using System.Diagnostics;
@@ -58,12 +57,17 @@ internal static class Compat
     {
         if (!mono) { control.DrawToBitmap(bitmap, bounds); return; }
         Application.DoEvents(); control.Update();
-        var window = control.RectangleToScreen(control.ClientRectangle);
-        window = new Rectangle(window.X + bounds.X, window.Y + bounds.Y, bounds.Width, bounds.Height);
-        // Only the part on the screen can be copied; X11 refuses a region past its edge.
-        var shown = Rectangle.Intersect(window, Screen.FromControl(control).Bounds);
+        var origin = control.PointToScreen(Point.Empty);
+        CopyFromScreen(bitmap, new Rectangle(origin.X + bounds.X, origin.Y + bounds.Y, bounds.Width, bounds.Height));
+    }
+
+    /// <summary>Copies the screen region into the bitmap at its own offset; only the part on the
+    /// screen is copied, since X11 refuses a region past its edge.</summary>
+    public static void CopyFromScreen(Bitmap bitmap, Rectangle region)
+    {
+        var shown = Rectangle.Intersect(region, Screen.FromRectangle(region).Bounds);
         using var graphics = Graphics.FromImage(bitmap);
-        graphics.CopyFromScreen(shown.Location, new Point(shown.X - window.X, shown.Y - window.Y), shown.Size);
+        graphics.CopyFromScreen(shown.Location, new Point(shown.X - region.X, shown.Y - region.Y), shown.Size);
     }
 
     /// <summary>Hands the address to the default browser.</summary>
@@ -74,16 +78,6 @@ internal static class Compat
     public static DriveInfo DriveOf(string folder) => Path.DirectorySeparatorChar == '/'
         ? DriveInfo.GetDrives().Where(d => (folder + "/").StartsWith(d.Name.TrimEnd('/') + "/")).OrderByDescending(d => d.Name.Length).First()
         : new DriveInfo(Path.GetPathRoot(folder));
-
-    /// <summary>Keeps the window inside its screen's working area once it is placed.</summary>
-    public static void KeepOnScreen(Form form)
-    {
-        if (mono) form.Shown += (_, _) =>
-        {
-            var area = Screen.FromControl(form).WorkingArea;
-            form.Location = new Point(Math.Max(area.X, Math.Min(form.Left, area.Right - form.Width)), Math.Max(area.Y, Math.Min(form.Top, area.Bottom - form.Height)));
-        };
-    }
 
     private static float GraphicsDpi(Control control)
     {

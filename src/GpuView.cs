@@ -62,7 +62,7 @@ public sealed class GpuView : Form
         artCredit = heading?.StartsWith("EARTH FLIGHT") == true ? "\n\nEarth imagery: NASA Earth Observatory / NASA GSFC SVS. Clouds, lights and satellites are artistic, not live data. Full source credits in Notices/NASA-Earth.txt." : "";
         this.demo = demo; this.cancel = cancel; sensorText = sensors;
         Text = "RenreTra.app · " + (demo ? "HELIOS / visual flight" : "Orbit 4 / HELIOS · GPU benchmark"); BackColor = Palette.Background; Size = new Size(1100, 780);
-        MinimumSize = new Size(640, 480); StartPosition = FormStartPosition.CenterParent; Compat.KeepOnScreen(this); Font = Palette.Font(10); AutoScaleMode = AutoScaleMode.Dpi; AutoScaleDimensions = new SizeF(96, 96);
+        MinimumSize = new Size(640, 480); StartPosition = FormStartPosition.CenterParent; Font = Palette.Font(10); AutoScaleMode = AutoScaleMode.Dpi; AutoScaleDimensions = new SizeF(96, 96);
         root.Padding = new Padding(18); Controls.Add(root);
         root.Controls.Add(Palette.Label(heading ?? (demo ? "HELIOS / VISUAL FLIGHT · NO SCORE" : "ORBIT 4 / HELIOS · GPU BENCHMARK"), 17, Palette.Text, FontStyle.Bold));
         var viewport = new Panel { Dock = DockStyle.Fill, BackColor = Palette.Background, Margin = new Padding(0) }; root.Controls.Add(viewport);
@@ -120,8 +120,9 @@ public sealed class GpuView : Form
         // BeginInvoke runs Layout after the DPI change event has finished rather than inside it.
         Resize += (_, _) => Layout(); Compat.OnDpiChanged(this, Layout);
         // Shrinks the window to the screen's working area less 16 px, e.g. a 780 px tall window on
-        // a 720 px working area becomes 704 px.
-        Shown += (_, _) => { var screen = Screen.FromControl(this).WorkingArea; Size = new Size(Math.Min(Width, screen.Width - 16), Math.Min(Height, screen.Height - 16)); Layout(); };
+        // a 720 px working area becomes 704 px, and moves it inside that area, as Mono may centre
+        // it over a smaller owner past the screen's edge.
+        Shown += (_, _) => { var screen = Screen.FromControl(this).WorkingArea; Size = new Size(Math.Min(Width, screen.Width - 16), Math.Min(Height, screen.Height - 16)); Location = new Point(Math.Max(screen.X, Math.Min(Left, screen.Right - Width)), Math.Max(screen.Y, Math.Min(Top, screen.Bottom - Height))); Layout(); };
         Layout();
         FormClosing += (_, _) => { if (!completed) cancel(); };
     }

@@ -65,10 +65,7 @@ internal static class PresentationQa
                             || results.Any(r => r.fps <= 0 || r.gpu_render_fps <= 0 || r.scene != "orbit-4"))
                             throw new Exception("Invalid direct presentation measurements");
                         using Bitmap screenshot = new(view.Width, view.Height);
-                        // Only the part on the screen can be copied; X11 refuses a region past its edge.
-                        Rectangle shown = Rectangle.Intersect(view.Bounds, Screen.FromControl(view).Bounds);
-                        using (Graphics graphics = Graphics.FromImage(screenshot))
-                            graphics.CopyFromScreen(shown.Location, new Point(shown.X - view.Left, shown.Y - view.Top), shown.Size);
+                        Compat.CopyFromScreen(screenshot, view.Bounds);
                         screenshot.Save("gpu-direct-window.png");
                     }
                     catch (OperationCanceledException) when (mode == "cancel")

@@ -81,15 +81,13 @@ internal static class SensorBridge
         if (args.Length < 4 || !int.TryParse(args[3], out int parentId))
             throw new ArgumentException("Usage: --sensor-helper <pipe> <token> <parent process id>");
         using var parent = Process.GetProcessById(parentId);
-        using var stop = new CancellationTokenSource();
         // Mono's pipe wait ignores cancellation, so the helper exits once its parent has gone.
-        _ = Task.Run(async () => { while (!parent.HasExited) await Task.Delay(500); stop.Cancel(); Environment.Exit(0); });
+        _ = Task.Run(async () => { while (!parent.HasExited) await Task.Delay(500); Environment.Exit(0); });
         using var telemetry = new Telemetry();
-        while (!stop.IsCancellationRequested)
+        while (true)
         {
             using var server = new NamedPipeServerStream(args[1], PipeDirection.InOut, 1);
-            try { await server.WaitForConnectionAsync(stop.Token); }
-            catch (OperationCanceledException) { return; }
+            await server.WaitForConnectionAsync();
             try
             {
                 var reader = new StreamReader(server);
