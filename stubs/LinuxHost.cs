@@ -12,6 +12,20 @@ internal static class LinuxHost
         try { return File.Exists(path) ? File.ReadAllText(path).Trim() : null; } catch { return null; }
     }
 
+    /// <summary>Read through a stream, since sysfs may report a binary file's length as 0.</summary>
+    public static byte[]? Bytes(string path)
+    {
+        try
+        {
+            if (!File.Exists(path)) return null;
+            using var stream = File.OpenRead(path);
+            using var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            return copy.ToArray();
+        }
+        catch { return null; }
+    }
+
     public static long? Number(string path) => long.TryParse(Text(path), out var value) ? value : null;
 
     /// <summary>One dictionary per "processor" block of /proc/cpuinfo.</summary>

@@ -5,6 +5,7 @@
  * with no source on this machine is null.
  */
 using System.Collections;
+using System.Text;
 using RenreTra.Stubs;
 
 namespace System.Management;
@@ -45,7 +46,7 @@ public sealed class ManagementObjectSearcher : IDisposable
             "Win32_Processor" => Processors(),
             "Win32_VideoController" => VideoControllers(),
             "Win32_ComputerSystem" => new List<Dictionary<string, object?>> { ComputerSystem() },
-            "Win32_PhysicalMemory" => new List<Dictionary<string, object?>>(),
+            "Win32_PhysicalMemory" => PhysicalMemory(),
             "Win32_BaseBoard" => Dmi(("Manufacturer", "board_vendor"), ("Product", "board_name"), ("Version", "board_version")),
             "Win32_BIOS" => Dmi(("Manufacturer", "bios_vendor"), ("SMBIOSBIOSVersion", "bios_version"), ("ReleaseDate", "bios_date")),
             _ => throw new ManagementException("Invalid class")
@@ -122,6 +123,57 @@ public sealed class ManagementObjectSearcher : IDisposable
                 ["DriverVersion"] = driver != null ? LinuxHost.Text($"/sys/module/{driver}/version") : null,
                 ["DriverDate"] = null,
                 ["Status"] = "OK"
+            });
+        }
+        return list;
+    }
+
+    /// <summary>
+    /// One instance per installed module from the firmware's SMBIOS Memory Device structures
+    /// (type 17), which Linux exposes as /sys/firmware/dmi/entries/17-N/raw: the formatted area
+    /// followed by its string set. A field past the structure's length is null.
+    /// </summary>
+    private static List<Dictionary<string, object?>> PhysicalMemory()
+    {
+        var list = new List<Dictionary<string, object?>>();
+        const string root = "/sys/firmware/dmi/entries";
+        if (!Directory.Exists(root)) return list;
+        foreach (var entry in Directory.GetDirectories(root, "17-*").OrderBy(e => int.TryParse(Path.GetFileName(e).Substring(3), out var n) ? n : 0))
+        {
+            var raw = LinuxHost.Bytes(Path.Combine(entry, "raw"));
+            if (raw == null || raw.Length < 2 || raw[1] > raw.Length) continue;
+            int length = raw[1];
+            byte? Byte(int offset) => offset < length ? raw[offset] : null;
+            ushort? Word(int offset) => offset + 2 <= length ? BitConverter.ToUInt16(raw, offset) : null;
+            var strings = new List<string>();
+            for (int i = length; i < raw.Length && raw[i] != 0;)
+            {
+                int end = Array.IndexOf(raw, (byte)0, i);
+                if (end < 0) end = raw.Length;
+                strings.Add(Encoding.ASCII.GetString(raw, i, end - i));
+                i = end + 1;
+            }
+            string? Text(int offset) => Byte(offset) is byte n && n > 0 && n <= strings.Count ? strings[n - 1] : null;
+
+            // Size: 0 is an empty slot, 0xFFFF unknown, 0x7FFF "see Extended Size" (MB in bits
+            // 30:0 at 0x1C); otherwise bits 14:0 count MB, or KB when bit 15 is set.
+            int size = Word(0x0C) ?? 0;
+            if (size == 0) continue;
+            ulong? capacity = size == 0xFFFF ? null
+                : size == 0x7FFF ? (0x1C + 4 <= length ? (ulong)(BitConverter.ToUInt32(raw, 0x1C) & 0x7FFFFFFF) << 20 : null)
+                : (ulong)(size & 0x7FFF) << ((size & 0x8000) != 0 ? 10 : 20);
+            list.Add(new()
+            {
+                ["DeviceLocator"] = Text(0x10),
+                ["BankLabel"] = Text(0x11),
+                ["Manufacturer"] = Text(0x17),
+                ["PartNumber"] = Text(0x1A),
+                ["Capacity"] = capacity,
+                ["Speed"] = (uint?)Word(0x15),
+                ["ConfiguredClockSpeed"] = (uint?)Word(0x20),
+                ["DataWidth"] = Word(0x0A),
+                ["TotalWidth"] = Word(0x08),
+                ["SMBIOSMemoryType"] = (uint?)Byte(0x12)
             });
         }
         return list;
