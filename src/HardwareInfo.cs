@@ -41,7 +41,8 @@ public static class HardwareInfo
                 using var searcher = new ManagementObjectSearcher("SELECT " +
                     string.Join(',', fields) + " FROM " + table);
                 int index = 0;
-                foreach (ManagementObject item in searcher.Get())
+                using var items = searcher.Get();
+                foreach (ManagementObject item in items)
                 {
                     using (item)
                     {
@@ -116,12 +117,14 @@ public static class HardwareInfo
     };
 
     /// <summary>
+    /// The placeholders "Unavailable" and "Not reported" pass through without units.
     /// Capacity converts bytes to GB only when it parses as a number, e.g. 17179869184 gives "16.0
     /// GB"; otherwise the raw value is returned. SMBIOS memory type codes without a mapping keep
     /// the number followed by "(SMBIOS type code)".
     /// </summary>
     public static string Describe(HardwareField item) => item.Field switch
     {
+        _ when item.Value is "Unavailable" or "Not reported" => item.Value,
         "Capacity" when ulong.TryParse(item.Value, out var bytes) => $"{bytes / 1073741824.0:F1} GB",
         "MaxClockSpeed" => item.Value + " MHz (reported maximum, not live)",
         "L2CacheSize" or "L3CacheSize" => item.Value + " KB",
