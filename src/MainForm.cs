@@ -441,7 +441,7 @@ public sealed class MainForm : Form {
         // One primary button with page-dependent actions: Hardware goes back to Benchmark,
         // Benchmark runs, Stability starts the check. On Results it goes to Benchmark without a
         // result, uploads an unsent result, or opens the uploaded page.
-        start.Click += async (_, _) => { if (current == 3) SelectView(0); else if (current == 0) await Run(); else if (current == 1) await RunStability(); else if (result is null) SelectView(0); else if (uploaded is null) await Upload(); else Open(uploaded); };
+        start.Click += async (_, _) => { if (current == 3) SelectView(0); else if (current == 0) await Run(); else if (current == 1) await RunStability(); else if (result is null) SelectView(0); else if (uploaded is null) await Upload(); else if (OnSite(uploaded)) Open(uploaded); };
         stop.Click += (_, _) => cancel?.Cancel(); save.Click += (_, _) => Save();
         // The menu opens above the Details button by offsetting it by its own preferred height.
         detail.Click += (_, _) => { var menu = new ContextMenuStrip(); menu.Items.Add("Raw measurements JSON", null, (_, _) => RawData()); if (result is not null) menu.Items.Add("Health & memory observations", null, (_, _) => MessageBox.Show(this, string.Join("\n\n", HealthFeedback.Describe(result)), "Observations, not certification")); menu.Show(detail, new Point(0, -menu.PreferredSize.Height)); };
@@ -838,9 +838,9 @@ public sealed class MainForm : Form {
             if (!response.IsSuccessStatusCode) { status.Text = $"Upload not accepted ({(int)response.StatusCode}). Your local result is still available."; return; }
             using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
             var url = json.RootElement.GetProperty("url").GetString()!;
-            // The returned page opens only when it has the site's scheme and host, but the URL is
-            // remembered either way for View & Compare.
-            if (Uri.TryCreate(url, UriKind.Absolute, out var requested) && requested.Scheme == ResultsSite.Scheme && requested.Host == ResultsSite.Host) Open(url);
+            // The returned page opens only when it has the site's scheme and host; the URL is
+            // remembered either way, and View & Compare opens it under the same check.
+            if (OnSite(url)) Open(url);
             uploaded = url;
             status.Text = "Uploaded privately. Choose Publish on the website to make it searchable.";
         } catch (OperationCanceledException) { status.Text = "Connection stopped or expired. Check your workbench if an upload was already in progress. Your local result is still available."; } catch (Exception error) { status.Text = "Upload could not finish: " + error.Message + " Your local result is still available."; }
@@ -848,6 +848,8 @@ public sealed class MainForm : Form {
     }
     /// <summary>The results website; the RENRETRA_RESULTS_SITE setting points the app at another address.</summary>
     static Uri ResultsSite => new(Environment.GetEnvironmentVariable("RENRETRA_RESULTS_SITE") ?? "https://results.example");
+    /// <summary>True for an absolute address with the results website's scheme and host.</summary>
+    static bool OnSite(string url) => Uri.TryCreate(url, UriKind.Absolute, out var address) && address.Scheme == ResultsSite.Scheme && address.Host == ResultsSite.Host;
     /// <summary>
     /// Shell execution hands the URL to the default browser.
     /// </summary>

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 
 namespace RenreTra.Tests;
@@ -35,11 +36,16 @@ public class UploadJob
         return marshal!;
     });
 
-    /// <summary>Shows the main window holding a result and runs its upload to the site while the browser step runs; returns the status text, the uploaded address and the local copy.</summary>
-    static (string status, string? uploaded, string? local) Upload(string site, Func<Task> browser)
+    /// <summary>Every address the app hands to the browser, one a line.</summary>
+    static readonly string browserLog = Path.GetTempFileName();
+
+    /// <summary>Shows the main window holding a result and runs its upload to the site while the browser step runs, then the given step on the window; returns the status text, the uploaded address and the local copy.</summary>
+    static (string status, string? uploaded, string? local) Upload(string site, Func<Task> browser, Action<MainForm>? then = null)
     {
         Environment.SetEnvironmentVariable("RENRETRA_RESULTS_SITE", site);
-        Environment.SetEnvironmentVariable("BROWSER", "true");
+        var script = Path.GetTempFileName();
+        File.WriteAllText(script, "echo \"$1\" >> \"" + browserLog + "\"\n");
+        Environment.SetEnvironmentVariable("BROWSER", "sh " + script);
         var outcome = new TaskCompletionSource<(string, string?, string?)>();
         MainForm? shown = null;
         uiThread.Value.BeginInvoke(new Action(() =>
@@ -57,6 +63,7 @@ public class UploadJob
                     var upload = (Task)typeof(MainForm).GetMethod("Upload", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null)!;
                     await browser();
                     await upload;
+                    then?.Invoke(form);
                     outcome.SetResult((((Label)Field(form, "status")!).Text, (string?)Field(form, "uploaded"), (string?)Field(form, "recoveryPath")));
                 }
                 catch (Exception error) { outcome.SetException(error); }
@@ -100,5 +107,36 @@ public class UploadJob
         Assert.StartsWith("Upload could not finish", status);
         Assert.EndsWith("Your local result is still available.", status);
         Assert.Null(uploaded);
+    }
+
+    [Fact]
+    public void OffSiteResultPageIsNotOpened()
+    {
+        var site = FreeAddress();
+        var listener = new HttpListener();
+        listener.Prefixes.Add(site + "/");
+        listener.Start();
+        try
+        {
+            var (status, uploaded, _) = Upload(site, async () =>
+            {
+                foreach (var answer in new[] { "{\"id\":\"1\",\"secret\":\"s\",\"code\":\"AB-CD\",\"verification_url\":\"" + site + "/connect\"}", "{\"status\":\"approved\"}", "{\"url\":\"http://elsewhere.example/runs/1\"}" })
+                {
+                    var context = await listener.GetContextAsync();
+                    var bytes = Encoding.UTF8.GetBytes(answer);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            }, form =>
+            {
+                typeof(MainForm).GetMethod("SelectView", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [2]);
+                ((Button)Field(form, "start")!).PerformClick();
+            });
+            Assert.StartsWith("Uploaded privately.", status);
+            Assert.Equal("http://elsewhere.example/runs/1", uploaded);
+            Thread.Sleep(3000);
+            Assert.DoesNotContain("elsewhere.example", File.ReadAllText(browserLog));
+        }
+        finally { listener.Close(); }
     }
 }
