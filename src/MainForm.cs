@@ -388,6 +388,8 @@ public sealed class MainForm : Form {
     /// PersistLocalRun last stored this result locally.
     /// </summary>
     string? uploaded, recoveryPath;
+    /// <summary>The last Tools or Details menu, disposed when the next one opens or the form closes.</summary>
+    ContextMenuStrip? menu;
 
     /// <summary>
     /// Builds every page, wires the buttons and keys, then runs the QA sequence or starts live
@@ -417,7 +419,7 @@ public sealed class MainForm : Form {
         var tools = new BenchButton { Text = "Tools ▾", Width = 95, Height = 34 };
         tools.Click += (_, _) => {
             if (busy) { status.Text = "Finish or stop the active test before starting another tool."; return; }
-            var menu = new ContextMenuStrip();
+            menu?.Dispose(); menu = new ContextMenuStrip();
             menu.Items.Add("RAM / VRAM checks", null, (_, _) => OpenMemoryChecks());
             menu.Items.Add("Storage / file I/O", null, (_, _) => { using var window = new StorageWindow(); window.ShowDialog(this); });
             menu.Items.Add("Open a saved local run…", null, (_, _) => RestoreLocalRun());
@@ -444,10 +446,10 @@ public sealed class MainForm : Form {
         start.Click += async (_, _) => { if (current == 3) SelectView(0); else if (current == 0) await Run(); else if (current == 1) await RunStability(); else if (result is null) SelectView(0); else if (uploaded is null) await Upload(); else if (OnSite(uploaded)) Open(uploaded); };
         stop.Click += (_, _) => cancel?.Cancel(); save.Click += (_, _) => Save();
         // The menu opens above the Details button by offsetting it by its own preferred height.
-        detail.Click += (_, _) => { var menu = new ContextMenuStrip(); menu.Items.Add("Raw measurements JSON", null, (_, _) => RawData()); if (result is not null) menu.Items.Add("Health & memory observations", null, (_, _) => MessageBox.Show(this, string.Join("\n\n", HealthFeedback.Describe(result)), "Observations, not certification")); menu.Show(detail, new Point(0, -menu.PreferredSize.Height)); };
+        detail.Click += (_, _) => { menu?.Dispose(); menu = new ContextMenuStrip(); menu.Items.Add("Raw measurements JSON", null, (_, _) => RawData()); if (result is not null) menu.Items.Add("Health & memory observations", null, (_, _) => MessageBox.Show(this, string.Join("\n\n", HealthFeedback.Describe(result)), "Observations, not certification")); menu.Show(detail, new Point(0, -menu.PreferredSize.Height)); };
         // Closing cancels any run and the sampling loop and stops SensorBridge; the bold sensor
         // font is disposed only after closing because grid rows use it.
-        FormClosing += (_, _) => { cancel?.Cancel(); monitorStop.Cancel(); SensorBridge.Stop(); }; FormClosed += (_, _) => importantSensorFont.Dispose();
+        FormClosing += (_, _) => { cancel?.Cancel(); monitorStop.Cancel(); SensorBridge.Stop(); }; FormClosed += (_, _) => { importantSensorFont.Dispose(); menu?.Dispose(); };
         // KeyPreview lets the form see keys before the focused control. Escape cancels only during
         // a test; Ctrl+1 to Ctrl+4 map D1 to D4 onto pages 0 to 3.
         KeyPreview = true; KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape && busy) { cancel?.Cancel(); e.Handled = true; } if (e.Control && e.KeyCode >= Keys.D1 && e.KeyCode <= Keys.D4) { SelectView(e.KeyCode - Keys.D1); e.Handled = true; } };
