@@ -825,7 +825,7 @@ public sealed class MainForm : Form {
             var connectionRoot = connection.RootElement; var id = connectionRoot.GetProperty("id").GetString()!; var secret = connectionRoot.GetProperty("secret").GetString()!; var verificationUrl = connectionRoot.GetProperty("verification_url").GetString()!; var code = connectionRoot.GetProperty("code").GetString()!;
             // The browser is opened only for an absolute address with the site's scheme and host;
             // anything else ends the upload with an error.
-            if (!Uri.TryCreate(verificationUrl, UriKind.Absolute, out var verify) || verify.Scheme != ResultsSite.Scheme || verify.Host != ResultsSite.Host) throw new InvalidOperationException("Unexpected connection address.");
+            if (!OnSite(verificationUrl)) throw new InvalidOperationException("Unexpected connection address.");
             status.Text = "Connection code: " + code + " · Register or log in in your browser, then confirm this code. Stop cancels."; Open(verificationUrl);
             // Polls every 5 seconds until the status is approved; any other status keeps waiting,
             // and a failed HTTP status throws and ends the upload.
