@@ -7,7 +7,6 @@
  * names, and Describe adds units and caveats to selected values.
  */
 using System.Management;
-using System.Numerics;
 using System.Text.Json.Serialization;
 using System.Runtime.Intrinsics.X86;
 using Vortice.DXGI;

@@ -1,9 +1,6 @@
 /*
  * Declares a flat record for one sensor reading, with nullable value.
  */
-using LibreHardwareMonitor.Hardware;
-using System.Text.Json;
-
 namespace RenreTra;
 
 public record SensorReading(string Id, string Device, string Group, string Name, string Kind, double? Value, string Unit);

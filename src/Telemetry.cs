@@ -7,17 +7,8 @@
  */
 #nullable disable
 using LibreHardwareMonitor.Hardware;
-using System.Drawing.Drawing2D;
-using System.IO.Pipes;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.Json;
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Mathematics;
 namespace RenreTra;
 
 public sealed class Telemetry : IDisposable
