@@ -122,8 +122,7 @@ public sealed class Telemetry : IDisposable
             // Environment.ProcessorCount, and the count is clamped to 1–4096; for example, 0 with
             // 16 logical processors gives 16 entries.
             uint raw = GetActiveProcessorCount(ushort.MaxValue);
-            int count = (int)Math.Clamp((uint)(raw > 0 ? (int)raw : Environment.ProcessorCount),
-                1u, 4096u);
+            int count = Math.Clamp(raw > 0 ? (int)raw : Environment.ProcessorCount, 1, 4096);
             var infos = new ProcessorPowerInformation[count];
             uint size = (uint)Marshal.SizeOf<ProcessorPowerInformation>() * (uint)count;
             // A nonzero status means the query failed, so the list is returned unchanged.
