@@ -25,10 +25,10 @@ public static class GpuBench {
     // as not hardware.
     if (result.Failure) { hardware = false; D3D11.D3D11CreateDevice(IntPtr.Zero, DriverType.Warp, DeviceCreationFlags.None, new[] { FeatureLevel.Level_11_0 }, out deviceBase, out _, out contextBase).CheckError(); }
     using var device = deviceBase!; using var context = contextBase!;
-    using var dxgiDevice = device.QueryInterface<IDXGIDevice>(); using var adapter = dxgiDevice.GetAdapter(); using var adapter2 = adapter.QueryInterface<IDXGIAdapter1>();
+    using var dxgiDevice = device.QueryInterface<IDXGIDevice>(); using var adapter = dxgiDevice.GetAdapter(); using var adapter1 = adapter.QueryInterface<IDXGIAdapter1>();
     // Even a hardware driver counts as software when the adapter reports the Software flag or has
     // the excluded vendor ID.
-    var adapterDescription = adapter2.Description1; hardware = hardware && (adapterDescription.Flags & AdapterFlags.Software) == 0 && adapterDescription.VendorId != 0x1414;
+    var adapterDescription = adapter1.Description1; hardware = hardware && (adapterDescription.Flags & AdapterFlags.Software) == 0 && adapterDescription.VendorId != 0x1414;
     if (!hardware && !qa) throw new InvalidOperationException("No supported hardware GPU is available. Software rendering is limited to internal API QA.");
     using var vs = device.CreateVertexShader(Compiler.CompileFromFile(Path.Combine(AppContext.BaseDirectory, shaderName), "VSMain", "vs_5_0").Span, null);
     using var ps = device.CreatePixelShader(Compiler.CompileFromFile(Path.Combine(AppContext.BaseDirectory, shaderName), "PSMain", "ps_5_0").Span, null);
@@ -63,7 +63,7 @@ public static class GpuBench {
         float time=qaMode?(flight.Explore?new[]{4f,45,90,135,179}:new[]{4f,16,30,44,55})[(int)i]:(float)((demo&&flight.Explore?show.Elapsed.TotalSeconds%3600:show.Elapsed.TotalSeconds)*(demo?1:2.5));
         // The third component is negated for enhanced Explore demos, so the shader receives -width
         // in that case.
-        Vector4 oldConstants=new(time,(float)mode.Item1/mode.Item2,demo&&flight.Explore&&flight.Enhanced?-mode.Item1:mode.Item1,mode.Item2);context.UpdateSubresource(ref oldConstants,constants);
+        Vector4 frameConstants=new(time,(float)mode.Item1/mode.Item2,demo&&flight.Explore&&flight.Enhanced?-mode.Item1:mode.Item1,mode.Item2);context.UpdateSubresource(ref frameConstants,constants);
         using var q0=device.CreateQuery(new QueryDescription(QueryType.TimestampDisjoint)); using var q1=device.CreateQuery(new QueryDescription(QueryType.Timestamp)); using var q2=device.CreateQuery(new QueryDescription(QueryType.Timestamp));
         // The disjoint query brackets two timestamps placed around the single draw. Flush submits
         // the work so the queries can complete.
@@ -106,12 +106,12 @@ public static class GpuBench {
   static unsafe Bitmap ReadImage(MappedSubresource mapped,int width,int height,bool fullSize=false){
     // Width is capped at 960 unless fullSize is set, and height is scaled to keep the aspect
     // ratio. For example, 1920×1080 becomes 960×540.
-    int matchUi = fullSize ? width : Math.Min(width,960), matchUiHeight = height * matchUi / width;
-    var image=new Bitmap(matchUi,matchUiHeight,System.Drawing.Imaging.PixelFormat.Format32bppArgb);var data=image.LockBits(new Rectangle(0,0,matchUi,matchUiHeight),System.Drawing.Imaging.ImageLockMode.WriteOnly,System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+    int previewWidth = fullSize ? width : Math.Min(width,960), previewHeight = height * previewWidth / width;
+    var image=new Bitmap(previewWidth,previewHeight,System.Drawing.Imaging.PixelFormat.Format32bppArgb);var data=image.LockBits(new Rectangle(0,0,previewWidth,previewHeight),System.Drawing.Imaging.ImageLockMode.WriteOnly,System.Drawing.Imaging.PixelFormat.Format32bppArgb);
     // Nearest-neighbour sampling steps source rows using RowPitch. Red and blue are swapped
     // because the source is RGBA while the Bitmap stores BGRA in memory, and alpha is forced
     // opaque.
-    try{for(int y=0;y<matchUiHeight;y++){byte* src=(byte*)mapped.DataPointer+(long)(y*height/matchUiHeight)*mapped.RowPitch;byte* dst=(byte*)data.Scan0+y*data.Stride;for(int x=0;x<matchUi;x++){int s=x*width/matchUi*4;dst[x*4]=src[s+2];dst[x*4+1]=src[s+1];dst[x*4+2]=src[s];dst[x*4+3]=255;}}}
+    try{for(int y=0;y<previewHeight;y++){byte* src=(byte*)mapped.DataPointer+(y*height/previewHeight)*mapped.RowPitch;byte* dst=(byte*)data.Scan0+y*data.Stride;for(int x=0;x<previewWidth;x++){int s=x*width/previewWidth*4;dst[x*4]=src[s+2];dst[x*4+1]=src[s+1];dst[x*4+2]=src[s];dst[x*4+3]=255;}}}
     finally{image.UnlockBits(data);}return image;
   }
 }
