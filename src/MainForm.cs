@@ -557,7 +557,7 @@ public sealed class MainForm : Form {
         current = index;
         for (var i = 0; i < views.Length; i++) { views[i].Visible = i == index; nav[i].Selected = i == index; nav[i].Invalidate(); }
         views[index].BringToFront();
-        start.Text = index == 0 ? "Run benchmark" : index == 1 ? "Start stability" : result is null ? stability is null ? "Run benchmark" : "Run benchmark" : uploaded is null ? "Post & Compare →" : "View & Compare →";
+        start.Text = index == 0 ? "Run benchmark" : index == 1 ? "Start stability" : result is null ? "Run benchmark" : uploaded is null ? "Post & Compare →" : "View & Compare →";
         start.Enabled = !busy;
     }
     /// <summary>
@@ -596,8 +596,8 @@ public sealed class MainForm : Form {
             // Per-page heights for the five fixed option rows; a compact height of 0 collapses the
             // description row, which is also hidden.
             float[] normal = pageIndex == 0 ? [34, 38, 42, 38, 40] : [36, 48, 34, 40, 52];
-            float[] compact2 = pageIndex == 0 ? [30, 0, 36, 28, 36] : [30, 0, 28, 36, 42];
-            var heights = compactPage ? compact2 : normal;
+            float[] reduced = pageIndex == 0 ? [30, 0, 36, 28, 36] : [30, 0, 28, 36, 42];
+            var heights = compactPage ? reduced : normal;
             for (var row = 0; row < 5; row++) stack.RowStyles[row].Height = heights[row] * scale;
             stack.Controls[1].Visible = !compactPage; optionCards[pageIndex].Padding = new Padding((int)((compactPage ? 16 : 22) * scale));
         }
@@ -605,13 +605,13 @@ public sealed class MainForm : Form {
         // right-hand card.
         foreach (var body in bodies) { var compactContent = compactPage || ClientSize.Width / scale < 850; body.ColumnStyles[0].Width = compactContent ? 100 : 58; body.ColumnStyles[1].Width = compactContent ? 0 : 42; body.Controls[1].Visible = !compactContent; }
         if (hardwareLayout is not null) {
-            float[] normal = [40, 40, 104, 52], compact2 = [34, 36, 96, 44];
-            var heights = compactPage ? compact2 : normal;
+            float[] normal = [40, 40, 104, 52], reduced = [34, 36, 96, 44];
+            var heights = compactPage ? reduced : normal;
             for (var row = 0; row < 4; row++) hardwareLayout.RowStyles[row].Height = heights[row] * scale;
         }
         // The Results grid keeps its metrics row at 130 in both modes and hides only the
         // observations card.
-        if (resultsGrid is not null) { float[] normal = [26, 52, 54, 130], compact2 = [20, 44, 48, 130]; var heights = compactPage ? compact2 : normal; for (var row = 0; row < 4; row++) resultsGrid.RowStyles[row].Height = heights[row] * scale; resultsGrid.Controls[4].Visible = !compactPage; }
+        if (resultsGrid is not null) { float[] normal = [26, 52, 54, 130], reduced = [20, 44, 48, 130]; var heights = compactPage ? reduced : normal; for (var row = 0; row < 4; row++) resultsGrid.RowStyles[row].Height = heights[row] * scale; resultsGrid.Controls[4].Visible = !compactPage; }
     }
     TableLayoutPanel? resultsGrid;
     /// <summary>
