@@ -133,7 +133,7 @@ public sealed class GpuView : Form
     /// throws, the frame bitmap is disposed here; failures with the token cancelled become
     /// OperationCanceledException, and any other exception is rethrown unchanged.
     /// </summary>
-    public void PresentFromWorker(GpuFrame frame, System.Threading.CancellationToken token)
+    public void PresentFromWorker(GpuFrame frame, CancellationToken token)
     {
         try
         {
@@ -214,7 +214,7 @@ public sealed class GpuView : Form
             for (var p = c.Parent; p is not null; p = p.Parent)
                 if (!p.RectangleToScreen(p.ClientRectangle).Contains(r)) throw new Exception("GPU HUD clipped: " + c.Text);
         }
-        if (stop.PointToScreen(System.Drawing.Point.Empty).X < PointToScreen(System.Drawing.Point.Empty).X + ClientSize.Width * .6)
+        if (stop.PointToScreen(Point.Empty).X < PointToScreen(Point.Empty).X + ClientSize.Width * .6)
             throw new Exception("Stop is not on the right of the statistics");
     }
 
