@@ -74,7 +74,7 @@ internal sealed class MemoryCheckWindow : Form
 
         // Six rows, filled in the order the controls are added below: title, description, options,
         // progress, report text and buttons.
-        TableLayoutPanel grid = Palette.Grid(6, new float[] { 42f, 64f, 68f, 34f, -100f, 48f });
+        TableLayoutPanel grid = Palette.Grid(6, 42f, 64f, 68f, 34f, -100f, 48f);
         grid.Padding = new Padding(24);
         Controls.Add(grid);
         grid.Controls.Add(Palette.Label("Check the region you can test.", 22f, null, FontStyle.Bold));
@@ -155,7 +155,7 @@ internal sealed class MemoryCheckWindow : Form
         {
             // Index 0 maps to "ram" and any other index to "vram", and the duration index picks
             // seconds from the array; for example, index 2 gives 300.
-            MemoryCheckReport result = await MemoryChecks.Run(
+            report = await MemoryChecks.Run(
                 kind.SelectedIndex == 0 ? "ram" : "vram",
                 int.Parse(size.Text),
                 new[] { 30, 60, 300, 900 }[duration.SelectedIndex],
@@ -167,7 +167,6 @@ internal sealed class MemoryCheckWindow : Form
                     if (!IsDisposed) progress.Text = text;
                 }),
                 cancel.Token);
-            report = result;
             completed(report);
             // A result counts as clean only when the run reached its duration with zero errors;
             // any error means mismatches, and zero errors with another stop reason (such as a user
@@ -178,10 +177,10 @@ internal sealed class MemoryCheckWindow : Form
                         ? "Memory mismatches detected. Check stability before trusting performance scores."
                         : "The check is incomplete; zero observed errors is not a clean certification.")
                 + "\r\n\r\nDevice: " + report.device
-                + "\r\nRequested: " + report.requested_mib.ToString() + " MiB"
-                + "\r\nActually allocated/tested: " + report.tested_mib.ToString() + " MiB"
-                + "\r\nPattern passes: " + report.pattern_passes.ToString()
-                + "\r\nMismatches: " + report.errors.ToString()
+                + "\r\nRequested: " + report.requested_mib + " MiB"
+                + "\r\nActually allocated/tested: " + report.tested_mib + " MiB"
+                + "\r\nPattern passes: " + report.pattern_passes
+                + "\r\nMismatches: " + report.errors
                 + "\r\nElapsed: " + report.elapsed_seconds.ToString("N1") + " s"
                 + "\r\nOutcome: " + report.stop_reason
                 + "\r\n" + report.failure
