@@ -473,7 +473,7 @@ namespace RenreTra
                     {
                         throw new Exception("Storage test did not remove its own temporary file");
                     }
-                    File.WriteAllText("storage-qa.json", JsonSerializer.Serialize(report, (JsonSerializerOptions)null));
+                    File.WriteAllText("storage-qa.json", JsonSerializer.Serialize(report));
                 }
             }
             finally
